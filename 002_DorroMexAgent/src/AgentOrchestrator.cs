@@ -140,8 +140,8 @@ public sealed class AgentOrchestrator : IAsyncDisposable
         foreach (var p in peers)
         {
             var stats = Bridge.GetPeerRuntimeStats(p.PeerDeviceId);
-            inRx += stats.RxBps;
-            inTx += stats.TxBps;
+            inRx += stats.BpsIn;
+            inTx += stats.BpsOut;
         }
         return new AgentStatusDto(
             Identity.DeviceId,
@@ -167,12 +167,12 @@ public sealed class AgentOrchestrator : IAsyncDisposable
         {
             var stats = Bridge.GetPeerRuntimeStats(p.PeerDeviceId);
             var isOnline = _peerOnlineOnServer.GetValueOrDefault(p.PeerDeviceId, false);
-            var state = stats.State;
-            // A peer that is online on the server but has no P2P session is shown as Signaling,
-            // not Disconnected.
-            if (state == PeerConnectionKind.Disconnected && isOnline)
+            var state = stats.Conn;
+            // A peer that is online on the server but has no P2P session is shown as SignalingOnline,
+            // not Offline.
+            if (state == PeerConnectionKind.Offline && isOnline)
             {
-                state = PeerConnectionKind.Signaling;
+                state = PeerConnectionKind.SignalingOnline;
             }
             return new PeerStatusDto(
                 p.PeerDeviceId,
@@ -180,10 +180,10 @@ public sealed class AgentOrchestrator : IAsyncDisposable
                 p.PeerSlug,
                 isOnline,
                 state,
-                stats.RttMs,
-                stats.RxBps,
-                stats.TxBps,
-                stats.Alias,
+                stats.Rtt,
+                stats.BpsIn,
+                stats.BpsOut,
+                stats.Diag,
                 p.OutboundAcl,
                 p.KeepAlive,
                 Bridge.GetRemoteServicesForPeer(p.PeerDeviceId));
@@ -207,8 +207,8 @@ public sealed class AgentOrchestrator : IAsyncDisposable
             var localPort = Bridge.GetBoundRemoteTcpPort(r.PeerDeviceId, r.Slug)
                 ?? Bridge.EnsureRemoteTcpListener(r);
             var collision = slugCounts.GetValueOrDefault(r.Slug) > 1;
-            var hostUrl = r.Protocol == ServiceProtocol.RawTcp ? null : HostRouter.BuildHostUrl(r.Slug, collision ? r.PeerSlug : null);
-            var localhostUrl = r.Protocol == ServiceProtocol.RawTcp ? null : HostRouter.BuildLocalhostUrl(r.Slug, collision ? r.PeerSlug : null);
+            var hostUrl = r.Protocol == ServiceProtocol.Tcp ? null : HostRouter.BuildHostUrl(r.Slug, collision ? r.PeerSlug : null);
+            var localhostUrl = r.Protocol == ServiceProtocol.Tcp ? null : HostRouter.BuildLocalhostUrl(r.Slug, collision ? r.PeerSlug : null);
             return new RemoteServiceBindingDto(
                 r.PeerDeviceId, r.PeerDeviceName, r.PeerSlug,
                 r.ServiceId, r.Name, r.Slug, r.Protocol,

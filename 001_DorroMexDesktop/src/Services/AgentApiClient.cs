@@ -6,6 +6,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
+using DorroMex.Core.Storage;
 using DorroMex.Protocol.Models;
 
 namespace DorroMex.Desktop.Services;
@@ -105,15 +106,15 @@ public sealed class AgentApiClient : IDisposable
                ?? new ServicesOverviewDto(new(), new());
     }
 
-    public async Task<AgentConfigDto?> GetConfigAsync()
+    public async Task<AgentConfigRecord?> GetConfigAsync()
     {
         using var req = CreateRequest(HttpMethod.Get, "/api/v1/admin/config");
         using var resp = await _http.SendAsync(req);
         if (!resp.IsSuccessStatusCode) return null;
-        return await resp.Content.ReadFromJsonAsync<AgentConfigDto>(SignalingJson.Options);
+        return await resp.Content.ReadFromJsonAsync<AgentConfigRecord>(SignalingJson.Options);
     }
 
-    public async Task SaveConfigAsync(AgentConfigDto cfg)
+    public async Task SaveConfigAsync(AgentConfigRecord cfg)
     {
         using var req = CreateRequest(HttpMethod.Post, "/api/v1/admin/config", cfg);
         using var resp = await _http.SendAsync(req);
@@ -182,7 +183,7 @@ public sealed class AgentApiClient : IDisposable
 
     public async Task UpsertServiceAsync(string id, string name, string slug, string targetHost, int targetPort, ServiceProtocol protocol, bool enabled, bool acceptSelfSigned)
     {
-        using var req = CreateRequest(HttpMethod.Post, "/api/v1/admin/services", new { id, name, slug, targetHost, targetPort, protocol, enabled, acceptSelfSigned });
+        using var req = CreateRequest(HttpMethod.Post, "/api/v1/admin/services", new { id, name, slug, targetHost, targetPort, protocol, enabled, acceptSelfSignedUpstreamTls = acceptSelfSigned });
         using var resp = await _http.SendAsync(req);
         if (!resp.IsSuccessStatusCode) throw new InvalidOperationException(await ExtractErrorAsync(resp));
     }

@@ -18,9 +18,12 @@ public static class QuickServiceTemplates
     public static IReadOnlyList<ServiceTemplate> All { get; } =
     [
         new("IxsatroBackup", "backup", "127.0.0.1", 9000, ServiceProtocol.Http, "Telefon fotoğraf ve video yedekleme sunucusu"),
-        new("IxsatroSync LAN Transfer", "sync", "127.0.0.1", 7070, ServiceProtocol.WebSocket, "Yüksek hızlı dosya transfer servisi"),
+        new("IxsatroSync LAN Transfer", "sync", "127.0.0.1", 7070, ServiceProtocol.Http, "Yüksek hızlı dosya transfer servisi"),
         new("IxsatroHaber (Yerel)", "haber", "127.0.0.1", 8080, ServiceProtocol.Http, "Yerel IxsatroHaber web / API arayüzü"),
         new("Özel Yerel Web Uygulaması", "web", "127.0.0.1", 3000, ServiceProtocol.Http, "Herhangi bir yerel HTTP / WebSocket servisi"),
+        new("Web Uygulaması", "http", "127.0.0.1", 8080, ServiceProtocol.Http, "Yerel HTTP sunucusu"),
+        new("Uzak Masaüstü", "rdp", "127.0.0.1", 3389, ServiceProtocol.Tcp, "Windows Uzak Masaüstü (RDP) bağlantısı"),
+        new("TCP Servisi", "tcp", "127.0.0.1", 22, ServiceProtocol.Tcp, "Herhangi bir ham TCP servisi (SSH vb.)"),
     ];
 }
 
@@ -31,11 +34,11 @@ public static class DisplayFormatters
     /// </summary>
     public static string FormatConnectionKind(PeerConnectionKind kind) => kind switch
     {
-        PeerConnectionKind.Lan => "LAN Doğrudan",
-        PeerConnectionKind.P2p => "WAN P2P (Doğrudan)",
+        PeerConnectionKind.LanDirect => "LAN Doğrudan",
+        PeerConnectionKind.WanP2P => "WAN P2P (Doğrudan)",
         PeerConnectionKind.Connecting => "Bağlanıyor...",
-        PeerConnectionKind.RelayReady => "Hazır (İsteğe Bağlı P2P)",
-        PeerConnectionKind.CandidateFailed => "P2P Başarısız (Simetrik CGNAT)",
+        PeerConnectionKind.SignalingOnline => "Hazır (İsteğe Bağlı P2P)",
+        PeerConnectionKind.FailedCgnat => "P2P Başarısız (Simetrik CGNAT)",
         _ => "Çevrimdışı"
     };
 
@@ -44,9 +47,9 @@ public static class DisplayFormatters
     /// </summary>
     public static string FormatNatType(NatType nat) => nat switch
     {
-        NatType.OpenCone => "Cone / Açık NAT (P2P Uygun)",
-        NatType.Symmetric => "Simetrik NAT / CGNAT",
-        NatType.OpenSingleStun => "Tek STUN (Tam NAT Tipi Bilinmiyor)",
+        NatType.ConeOrOpen => "Cone / Açık NAT (P2P Uygun)",
+        NatType.SymmetricCgnat => "Simetrik NAT / CGNAT",
+        NatType.SingleStunUnknown => "Tek STUN (Tam NAT Tipi Bilinmiyor)",
         NatType.UdpBlocked => "UDP Engelli",
         _ => "Test Ediliyor...",
     };

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using DorroMex.Desktop.ViewModels;
+using DorroMex.Core.Storage;
 using DorroMex.Desktop.Services;
 using DorroMex.Protocol.Models;
 using DorroMex.Protocol;
@@ -184,12 +185,12 @@ public partial class MainWindow : Window
         TxtSvcSlug.Text = svc.Slug;
         TxtSvcHost.Text = svc.TargetHost;
         TxtSvcPort.Text = svc.TargetPort.ToString();
-        // These indexes follow the order of the ComboBox items in the XAML: Http, RdpMetadata,
+        // These indexes follow the order of the ComboBox items in the XAML: Http, Https,
         // Tcp. Any other protocol is shown as Tcp.
         CmbSvcProtocol.SelectedIndex = svc.Protocol switch
         {
             ServiceProtocol.Http => 0,
-            ServiceProtocol.RdpMetadata => 1,
+            ServiceProtocol.Https => 1,
             _ => 2
         };
     }
@@ -270,7 +271,7 @@ public partial class MainWindow : Window
         CmbSvcProtocol.SelectedIndex = t.Protocol switch
         {
             ServiceProtocol.Http => 0,
-            ServiceProtocol.RdpMetadata => 1,
+            ServiceProtocol.Https => 1,
             _ => 2
         };
     }
@@ -289,8 +290,8 @@ public partial class MainWindow : Window
 
         try
         {
-            // The id is always null here. The last argument is true only for RdpMetadata.
-            await _vm.Api.UpsertServiceAsync(null, TxtSvcName.Text.Trim(), TxtSvcSlug.Text.Trim(), TxtSvcHost.Text.Trim(), port, proto, true, proto == ServiceProtocol.RdpMetadata);
+            // The id is always null here. The last argument is true only for Https.
+            await _vm.Api.UpsertServiceAsync(null, TxtSvcName.Text.Trim(), TxtSvcSlug.Text.Trim(), TxtSvcHost.Text.Trim(), port, proto, true, proto == ServiceProtocol.Https);
             await RefreshUiAsync();
         }
         catch (Exception ex)
@@ -378,9 +379,9 @@ public partial class MainWindow : Window
             // STUN host and port and the host router ports. If it comes back null, the literal
             // defaults below are used.
             var current = await _vm.Api.GetConfigAsync();
-            // AgentConfigDto takes its arguments by position, so this order must match its
+            // AgentConfigRecord takes its arguments by position, so this order must match its
             // constructor.
-            var cfg = new AgentConfigDto(
+            var cfg = new AgentConfigRecord(
                 TxtCfgDeviceName.Text.Trim(),
                 TxtCfgServerUrl.Text.Trim(),
                 string.IsNullOrWhiteSpace(TxtCfgInviteToken.Text) ? null : TxtCfgInviteToken.Text.Trim(),

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using DorroMex.Core.Storage;
 using DorroMex.Desktop.Services;
 using DorroMex.Desktop.ViewModels;
 
@@ -71,7 +72,7 @@ public partial class SetupWizardWindow : Window
             // A null config means every field the wizard does not edit falls back to the defaults
             // below; otherwise the current values are carried over.
             var cfg = await _api.GetConfigAsync();
-            var newCfg = new AgentConfigDto(
+            var newCfg = new AgentConfigRecord(
                 DeviceName: string.IsNullOrWhiteSpace(TxtDeviceName.Text) ? Environment.MachineName : TxtDeviceName.Text.Trim(),
                 ServerUrl: string.IsNullOrWhiteSpace(TxtServerUrl.Text) ? "wss://p2p.relay.example/ws" : TxtServerUrl.Text.Trim(),
                 InviteToken: string.IsNullOrWhiteSpace(TxtInviteToken.Text) ? null : TxtInviteToken.Text.Trim(),
@@ -100,16 +101,17 @@ public partial class SetupWizardWindow : Window
                 // silently skips sharing, and the wizard still closes.
                 if (tpl is not null && int.TryParse(TxtFirstPort.Text, out var port) && port is >= 1 and <= 65535)
                 {
-                    // A null serviceId is passed on every attempt, and the service is always
+                    // A null id is passed on every attempt, and the service is always
                     // shared with all peers on 127.0.0.1.
                     await _api.UpsertServiceAsync(
-                        serviceId: null,
-                        displayName: tpl.Name,
+                        id: null,
+                        name: tpl.Name,
                         slug: string.IsNullOrWhiteSpace(TxtFirstSlug.Text) ? tpl.Slug : TxtFirstSlug.Text.Trim(),
-                        host: "127.0.0.1",
-                        port: port,
-                        serviceType: tpl.Protocol,
-                        sharedWithAllPeers: true);
+                        targetHost: "127.0.0.1",
+                        targetPort: port,
+                        protocol: tpl.Protocol,
+                        enabled: true,
+                        acceptSelfSigned: false);
                 }
             }
 

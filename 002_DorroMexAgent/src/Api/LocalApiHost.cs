@@ -71,10 +71,10 @@ public sealed class LocalApiHost : IAsyncDisposable
                 req.TargetPort,
                 req.Protocol,
                 true,
-                EphemeralIpcOnly: true,
+                IsEphemeral: true,
                 AcceptSelfSignedUpstreamTls: req.AcceptSelfSignedUpstreamTls,
                 ExpiresAtUtc: DateTimeOffset.UtcNow.AddSeconds(ttl),
-                AppName: req.AppName ?? "local-app"));
+                RegisteredByApp: req.AppName ?? "local-app"));
             await _orch.BroadcastServiceCatalogsAsync();
             return Results.Ok(rec);
         });
@@ -229,7 +229,7 @@ public sealed class LocalApiHost : IAsyncDisposable
                 req.TargetPort,
                 req.Protocol,
                 req.Enabled,
-                EphemeralIpcOnly: false,
+                IsEphemeral: false,
                 AcceptSelfSignedUpstreamTls: req.AcceptSelfSignedUpstreamTls);
             _orch.Store.UpsertPersistentService(rec);
             // Disabling a service also ends the streams already open to it, before the new catalog

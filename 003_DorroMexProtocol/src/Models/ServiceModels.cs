@@ -1,5 +1,3 @@
-using DorroMex.Protocol.Enums;
-
 namespace DorroMex.Protocol.Models;
 
 /// <summary>
@@ -16,7 +14,7 @@ public sealed record LocalServiceRecord(
     bool Enabled,
     bool IsEphemeral,
     bool AcceptSelfSignedUpstreamTls,
-    DateTimeOffset? ExpiresAtUtc,
+    DateTimeOffset? ExpiresAtUtc = null,
     string? RegisteredByApp = null);
 
 /// <summary>

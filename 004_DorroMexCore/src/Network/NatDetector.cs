@@ -118,7 +118,7 @@ public sealed class NatDetector
                 return new NatProbeResult(NatType.UdpBlocked, primary,
                     null,
                     $"STUN sunucusuna ({primaryStunHost}:{primaryStunPort}) UDP ile ulaşılamadı. Güvenlik duvarı veya ISS UDP engeli olabilir.",
-                    PrimaryWasHairpin: primaryWasHairpin);
+                    PrimaryWasHairpinLan: primaryWasHairpin);
 
             // Only one external mapping is known here, possibly the fallback moved into external1,
             // so there is nothing to compare it with and the type stays Unknown.
@@ -127,7 +127,7 @@ public sealed class NatDetector
                 var hairpinNote = primaryWasHairpin ? " (Yerel Hairpin STUN otomatik atlandı)" : "";
                 return new NatProbeResult(NatType.Unknown, external1, null,
                     $"Harici STUN aktif{hairpinNote} — Dış uç nokta: {external1}",
-                    PrimaryWasHairpin: primaryWasHairpin);
+                    PrimaryWasHairpinLan: primaryWasHairpin);
             }
 
             // Two servers reporting the same address and port for one local port means the mapping
@@ -135,21 +135,21 @@ public sealed class NatDetector
             if (external1.Port == external2.Port && external1.Address.Equals(external2.Address))
             {
                 var hairpinNote = primaryWasHairpin ? " (Yerel Hairpin STUN otomatik atlandı)" : "";
-                return new NatProbeResult(NatType.DirectP2PPossible, external1, external2,
+                return new NatProbeResult(NatType.ConeOrOpen, external1, external2,
                     $"Doğrudan P2P Uygun (Cone/Açık NAT){hairpinNote} — Dış uç nokta: {external1}",
-                    PrimaryWasHairpin: primaryWasHairpin);
+                    PrimaryWasHairpinLan: primaryWasHairpin);
             }
 
-            return new NatProbeResult(NatType.SymmetricOrCgnat, external1, external2,
+            return new NatProbeResult(NatType.SymmetricCgnat, external1, external2,
                 $"Simetrik NAT / CGNAT tespit edildi ({external1.Port} ≠ {external2.Port}). Karşı taraf da Simetrik NAT ise doğrudan P2P başarısız olabilir.",
-                PrimaryWasHairpin: primaryWasHairpin);
+                PrimaryWasHairpinLan: primaryWasHairpin);
         }
 
         // The primary gave a public mapping, but a single mapping cannot classify the NAT without
         // a second server.
         if (string.IsNullOrWhiteSpace(secondaryStunHost) || secondaryStunPort is not > 0)
         {
-            return new NatProbeResult(NatType.Unknown, primary, null,
+            return new NatProbeResult(NatType.SingleStunUnknown, primary, null,
                 $"Tek STUN (Tam NAT Tipi Bilinmiyor) — Dış uç nokta: {primary}");
         }
 
@@ -164,11 +164,11 @@ public sealed class NatDetector
 
         if (primary.Port == secondary.Port && primary.Address.Equals(secondary.Address))
         {
-            return new NatProbeResult(NatType.DirectP2PPossible, primary, secondary,
+            return new NatProbeResult(NatType.ConeOrOpen, primary, secondary,
                 $"Doğrudan P2P Uygun (Cone/Açık NAT) — Dış uç nokta: {primary}");
         }
 
-        return new NatProbeResult(NatType.SymmetricOrCgnat, primary, secondary,
+        return new NatProbeResult(NatType.SymmetricCgnat, primary, secondary,
             $"Simetrik NAT / CGNAT tespit edildi ({primary.Port} ≠ {secondary.Port}). Karşı taraf da Simetrik NAT ise doğrudan P2P başarısız olabilir.");
     }
 

@@ -177,7 +177,7 @@ public sealed class LocalHostRouter : IAsyncDisposable
         var target = matches[0];
         // Raw TCP cannot be carried over HTTP, so the caller is told which local port is bound for
         // it.
-        if (target.Protocol == ServiceProtocol.RawTcp)
+        if (target.Protocol == ServiceProtocol.Tcp)
         {
             var boundPort = _bridge.GetBoundRemoteTcpPort(target.PeerDeviceId, target.Slug);
             ctx.Response.StatusCode = 400;

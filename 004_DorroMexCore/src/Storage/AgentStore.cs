@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using DorroMex.Protocol;
 using DorroMex.Protocol.Models;
 
 namespace DorroMex.Core.Storage;
@@ -123,7 +124,15 @@ public sealed class AgentStore
             // runs.
             return new AgentConfigRecord(
                 DeviceName: Environment.MachineName,
-                SignalingUrl: "wss://signal.relayhub.example/ws");
+                ServerUrl: "wss://signal.relayhub.example/ws",
+                InviteToken: string.Empty,
+                PrimaryStunHost: "stun.relay.example",
+                PrimaryStunPort: ProtocolConstants.DefaultStunPort,
+                EnableSecondaryStun: true,
+                SecondaryStunHost: ProtocolConstants.DefaultSecondaryStunHost,
+                SecondaryStunPort: ProtocolConstants.DefaultSecondaryStunPort,
+                HostRouterPrimaryPort: ProtocolConstants.DefaultHostRouterPrimaryPort,
+                HostRouterFallbackPort: ProtocolConstants.DefaultHostRouterFallbackPort);
         }
         finally
         {

@@ -119,14 +119,14 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
         return Store.ListAllPublishedServices()
             .Where(s => s.Enabled && peer.OutboundAcl.AllowsService(s.Slug))
             .Select(s => new RemoteServiceDescriptor(
-                ProviderDeviceId: _localIdentity.DeviceId,
+                PeerDeviceId: _localIdentity.DeviceId,
                 PeerDeviceName: localDeviceName,
                 PeerSlug: localSlug,
                 ServiceId: s.Id,
                 Name: s.Name,
                 Slug: s.Slug,
                 Protocol: s.Protocol,
-                TargetEndpoint: $"{s.TargetHost}:{s.TargetPort}",
+                UpstreamHostHeader: $"{s.TargetHost}:{s.TargetPort}",
                 AcceptSelfSignedUpstreamTls: s.AcceptSelfSignedUpstreamTls))
             .ToList();
     }
@@ -241,7 +241,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
         return boundPort;
     }
 
-    public async Task<IP2PPeerSession> EnsurePeerConnectedAsync(string peerDeviceId, IReadOnlyList<string>? stunUrlsOverride, CancellationToken ct)
+    public async Task<IP2PPeerSession> EnsurePeerConnectedAsync(string peerDeviceId, IReadOnlyList<string>? stunUrlsOverride = null, CancellationToken ct = default)
     {
         var peer = Store.GetPeerTrust(peerDeviceId)
                    ?? throw new UnauthorizedAccessException($"Cihaz ({peerDeviceId}) eşleşme listesinde bulunamadı.");
@@ -252,7 +252,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
 
         // Lock-free fast path for a peer that is already connected.
         if (_sessions.TryGetValue(peerDeviceId, out var existing) &&
-            existing.ConnectionKind is PeerConnectionKind.P2PConnected or PeerConnectionKind.RelayFallback)
+            existing.ConnectionKind is PeerConnectionKind.LanDirect or PeerConnectionKind.WanP2P)
         {
             return existing;
         }
@@ -265,7 +265,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
             // Checked again under the lock, because another caller may have finished connecting
             // while this one waited.
             if (_sessions.TryGetValue(peerDeviceId, out var afterLock) &&
-                afterLock.ConnectionKind is PeerConnectionKind.P2PConnected or PeerConnectionKind.RelayFallback)
+                afterLock.ConnectionKind is PeerConnectionKind.LanDirect or PeerConnectionKind.WanP2P)
             {
                 return afterLock;
             }
@@ -277,8 +277,8 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
 
             var options = new PeerTransportOptions(
                 stunUrlsOverride ?? _stunUrls,
-                PacketDatagramMaxBytes: 524288,
-                DataChannelHighWaterMarkBytes: 131072,
+                HighWaterMarkBytes: 524288,
+                LowWaterMarkBytes: 131072,
                 P2pUdpPortMin: _p2pUdpPortMin,
                 P2pUdpPortMax: _p2pUdpPortMax,
                 PublicIpHint: _publicIpHint);
@@ -296,7 +296,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
             try
             {
                 await session.StartAsync(ct);
-                // Completes on P2PConnected or RelayFallback. It faults with IOException on Error,
+                // Completes on LanDirect or WanP2P. It faults with IOException on FailedCgnat,
                 // or with TimeoutException after 20 seconds.
                 await readyTcs.Task.WaitAsync(TimeSpan.FromSeconds(20), ct);
                 return session;
@@ -317,7 +317,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
         }
     }
 
-    public async Task HandleInboundSdpAsync(SdpSignalPayload sdp, CancellationToken ct)
+    public async Task HandleInboundSdpAsync(SdpSignalPayload sdp, CancellationToken ct = default)
     {
         var peer = Store.GetPeerTrust(sdp.FromDeviceId);
         // Inbound offers and answers are rejected on the same trust and expiry check that outbound
@@ -336,7 +336,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
             // the same rule, so only one offer survives.
             if (_sessions.TryGetValue(peer.PeerDeviceId, out var existing)
                 && existing.IsInitiator
-                && existing.ConnectionKind == PeerConnectionKind.P2PNegotiating
+                && existing.ConnectionKind == PeerConnectionKind.Connecting
                 && string.CompareOrdinal(_localIdentity.DeviceId, peer.PeerDeviceId) > 0)
             {
                 _logger.LogDebug(
@@ -348,8 +348,8 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
 
             var options = new PeerTransportOptions(
                 _stunUrls,
-                PacketDatagramMaxBytes: 524288,
-                DataChannelHighWaterMarkBytes: 131072,
+                HighWaterMarkBytes: 524288,
+                LowWaterMarkBytes: 131072,
                 P2pUdpPortMin: _p2pUdpPortMin,
                 P2pUdpPortMax: _p2pUdpPortMax,
                 PublicIpHint: _publicIpHint);
@@ -382,7 +382,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
         }
     }
 
-    public async Task HandleInboundIceAsync(IceCandidatePayload ice, CancellationToken ct)
+    public async Task HandleInboundIceAsync(IceCandidatePayload ice, CancellationToken ct = default)
     {
         if (_sessions.TryGetValue(ice.FromDeviceId, out var session))
             await session.HandleRemoteIceAsync(ice, ct);
@@ -440,7 +440,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
         if (_sessions.TryRemove(peerDeviceId, out var session))
             await session.DisposeAsync();
 
-        OnPeerStateChanged?.Invoke(peerDeviceId, PeerConnectionKind.Disconnected);
+        OnPeerStateChanged?.Invoke(peerDeviceId, PeerConnectionKind.Offline);
     }
 
     public Task UpdatePeerAclAsync(string peerDeviceId, PeerAclScope newAcl, bool? keepAlive = null)
@@ -500,7 +500,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
     public (PeerConnectionKind Conn, double? Rtt, double BpsIn, double BpsOut, string? Diag) GetPeerRuntimeStats(string peerDeviceId)
     {
         if (!_sessions.TryGetValue(peerDeviceId, out var session))
-            return (PeerConnectionKind.Disconnected, null, 0, 0, null);
+            return (PeerConnectionKind.Offline, null, 0, 0, null);
 
         var now = DateTimeOffset.UtcNow;
         // On the first call the sample time is now, so dt is 0 and zero rates are returned.
@@ -528,7 +528,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
 
     public int GetActiveTunnelCount()
     {
-        return _sessions.Values.Count(s => s.ConnectionKind is PeerConnectionKind.P2PConnected or PeerConnectionKind.RelayFallback);
+        return _sessions.Values.Count(s => s.ConnectionKind is PeerConnectionKind.LanDirect or PeerConnectionKind.WanP2P);
     }
 
     private void WireSessionEvents(string peerDeviceId, IP2PPeerSession session, TaskCompletionSource? readyTcs)
@@ -538,9 +538,9 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
         // TrySet* makes repeated state transitions harmless after the first ready or error result.
         session.OnStateChanged += state =>
         {
-            if (state is PeerConnectionKind.P2PConnected or PeerConnectionKind.RelayFallback)
+            if (state is PeerConnectionKind.LanDirect or PeerConnectionKind.WanP2P)
                 readyTcs?.TrySetResult();
-            else if (state == PeerConnectionKind.Error)
+            else if (state == PeerConnectionKind.FailedCgnat)
                 readyTcs?.TrySetException(new IOException(session.LastDiagnosticTr ?? "P2P bağlantı hatası."));
             OnPeerStateChanged?.Invoke(peerDeviceId, state);
         };
@@ -803,7 +803,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
                 }
                 catch { }
 
-                OnPeerStateChanged?.Invoke(peerId, PeerConnectionKind.Disconnected);
+                OnPeerStateChanged?.Invoke(peerId, PeerConnectionKind.Offline);
             }
         }
 
