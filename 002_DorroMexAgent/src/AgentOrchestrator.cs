@@ -776,6 +776,9 @@ public sealed class AgentOrchestrator : IAsyncDisposable
     private async Task RunMaintenanceLoopAsync(CancellationToken ct)
     {
         var lastNatProbe = DateTimeOffset.MinValue;
+        // Every listing prunes expired entries, so the ephemeral slugs seen on the previous pass
+        // are what tells which services went away.
+        var previousEphemeralSlugs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The jitter is derived from the device id, so one device keeps the same offset every day
         // while different devices spread their refreshes.
         var dailyJitter = DailyRefreshSchedule.ComputeDeterministicJitter(Identity.DeviceId);
@@ -822,21 +825,22 @@ public sealed class AgentOrchestrator : IAsyncDisposable
                 }
 
                 // Süresi dolmuş geçici servisleri otomatik budama (Prune) ve kapatma
-                var previousEphemeralSlugs = Store.ListAllPublishedServices()
+                var listed = Store.ListAllPublishedServices();
+                var currentServices = listed
+                    .Select(s => s.Slug)
+                    .ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var goneSlugs = previousEphemeralSlugs.Where(s => !currentServices.Contains(s)).ToList();
+                previousEphemeralSlugs = listed
                     .Where(s => s.IsEphemeral)
                     .Select(s => s.Slug)
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-                if (Store.PruneExpiredEphemeralServices() > 0)
+                if (goneSlugs.Count > 0)
                 {
-                    var currentServices = Store.ListAllPublishedServices()
-                        .Select(s => s.Slug)
-                        .ToHashSet(StringComparer.OrdinalIgnoreCase);
-
                     // Streams are ended only for slugs that no longer exist after the prune. If
                     // "web" expires but another published service still uses "web", its streams
                     // stay open.
-                    foreach (var expiredSlug in previousEphemeralSlugs.Where(s => !currentServices.Contains(s)))
+                    foreach (var expiredSlug in goneSlugs)
                     {
                         await Bridge.TerminateServiceStreamsAsync(expiredSlug);
                     }

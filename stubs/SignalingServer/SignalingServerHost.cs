@@ -281,6 +281,7 @@ public sealed class SignalingServerHost : IAsyncDisposable
     {
         _cts.Cancel();
         foreach (var udp in _stun) udp.Dispose();
+        foreach (var device in _online.Values) device.Socket.Abort();
         if (_app is not null)
         {
             try { await _app.StopAsync(); } catch { }

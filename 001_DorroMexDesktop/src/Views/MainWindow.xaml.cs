@@ -117,6 +117,7 @@ public partial class MainWindow : Window
                 TxtCfgPublicIpHint.Text = cfg.PublicIpHint ?? string.Empty;
                 ChkCfgSecondaryStun.IsChecked = cfg.EnableSecondaryStun;
                 ChkCfgDailyRefresh.IsChecked = cfg.DailyRefreshEnabled;
+                ChkCfgAutoStart.IsChecked = Services.ServiceControlHelper.IsDesktopAutoStartEnabled();
                 // FormatTime and TryParseTime in OnSaveConfigClick have to round-trip the same
                 // "HH:MM" text.
                 TxtCfgDailyRefreshTime.Text = DailyRefreshSchedule.FormatTime(cfg.DailyRefreshHour, cfg.DailyRefreshMinute);
