@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Net;
 using DorroMex.Agent.Api;
+using DorroMex.Core.Network;
 using DorroMex.Core.Storage;
 using DorroMex.Protocol;
 using DorroMex.Protocol.Models;
@@ -89,5 +90,18 @@ public class RulesTests
         Assert.Equal("my-web-app", AgentStore.NormalizeSlug(" My Web_App!! "));
         Assert.Equal("app", AgentStore.NormalizeSlug("!!!"));
         Assert.Equal(32, AgentStore.NormalizeSlug(new string('a', 40)).Length);
+    }
+
+    [Fact]
+    public void NetworkChanges_AreDebouncedToOneRefreshPerBurst()
+    {
+        var debouncer = new NetworkRefreshDebouncer(TimeSpan.FromSeconds(3));
+        var t0 = DateTimeOffset.UnixEpoch;
+        debouncer.Signal(t0);
+        debouncer.Signal(t0.AddSeconds(2));
+        Assert.False(debouncer.TryConsume(t0.AddSeconds(4), networkAvailable: true));
+        Assert.False(debouncer.TryConsume(t0.AddSeconds(5), networkAvailable: false));
+        Assert.True(debouncer.TryConsume(t0.AddSeconds(5), networkAvailable: true));
+        Assert.False(debouncer.TryConsume(t0.AddSeconds(9), networkAvailable: true));
     }
 }
