@@ -56,6 +56,13 @@ public class DesktopClientTests
         Assert.Equal(["panel"], peerOnA.OutboundAcl.AllowedServiceSlugs);
         Assert.False(peerOnA.KeepAlive);
 
+        // A membership grant's ACL belongs to the portal: the agent's reason reaches the Desktop.
+        var membership = await desktopA.CreatePairingCodeAsync(new PeerAclScope(true, [], DateTimeOffset.UtcNow.AddHours(1)));
+        await desktopB.AcceptPairingCodeAsync(membership!.PairingCode);
+        await Net.WaitUntilAsync(async () => (await desktopA.GetPeersAsync()).Single().OutboundAcl.ValidUntilUtc is not null);
+        var portal = await Assert.ThrowsAsync<InvalidOperationException>(() => desktopA.UpdatePeerAclAsync(b.Id, new PeerAclScope(true, []), true));
+        Assert.Contains("portal", portal.Message);
+
         // D7 refresh, logs, app token.
         await desktopB.RefreshConnectionsAsync();
         Assert.Contains(await desktopB.GetLogsAsync(), l => l.Contains("Bağlantı yenileme tamamlandı"));

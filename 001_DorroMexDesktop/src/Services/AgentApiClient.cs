@@ -170,7 +170,7 @@ public sealed class AgentApiClient : IDisposable
         using var req = CreateRequest(HttpMethod.Put, $"/api/v1/admin/peers/{Uri.EscapeDataString(peerId)}/acl", 
             new { scope.AllSharedServices, scope.AllowedServiceSlugs, keepAlive });
         using var resp = await _http.SendAsync(req);
-        resp.EnsureSuccessStatusCode();
+        if (!resp.IsSuccessStatusCode) throw new InvalidOperationException(await ExtractErrorAsync(resp));
     }
 
     public async Task RevokePeerAsync(string peerId)

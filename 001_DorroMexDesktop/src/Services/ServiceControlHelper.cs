@@ -20,10 +20,10 @@ public static class ServiceControlHelper
         if (File.Exists(local)) return local;
 
         // Geliştirme ortamı proje yolları
-        var dev1 = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "DorroMex.Agent", "bin", "Debug", "net10.0", "DorroMex.Agent.exe"));
+        var dev1 = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "002_DorroMexAgent", "bin", "Debug", "net10.0", "DorroMex.Agent.exe"));
         if (File.Exists(dev1)) return dev1;
 
-        var dev2 = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "DorroMex.Agent", "bin", "Release", "net10.0", "DorroMex.Agent.exe"));
+        var dev2 = Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "..", "002_DorroMexAgent", "bin", "Release", "net10.0", "DorroMex.Agent.exe"));
         if (File.Exists(dev2)) return dev2;
 
         return null;

@@ -112,15 +112,15 @@ public partial class PairingDialog : Window
 
         var alnum = new string(s.ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
 
-        if (alnum.StartsWith("IXSATRO", StringComparison.Ordinal) && alnum.Length == 12)
-            alnum = alnum[4..];
+        // A full code, with or without separators ("ixsatro3maczpuy"), keeps its last 8 characters.
+        if (alnum.StartsWith("IXSATRO", StringComparison.Ordinal) && alnum.Length == 15)
+            alnum = alnum[7..];
 
         // Exactly 8 letters or digits become a full code: "3mac zpuy" gives "IXSATRO-3MAC-ZPUY".
         if (alnum.Length == 8)
             return $"IXSATRO-{alnum[..4]}-{alnum[4..]}";
 
-        // Other lengths return the trimmed, upper-cased text with its separators kept, so a full
-        // "ixsatro-3mac-zpuy" (16 letters and digits) comes back as "IXSATRO-3MAC-ZPUY".
+        // Other lengths return the trimmed, upper-cased text with its separators kept.
         return s.Trim().ToUpperInvariant();
     }
 }
