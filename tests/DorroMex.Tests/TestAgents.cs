@@ -9,13 +9,16 @@ namespace DorroMex.Tests;
 
 internal static class Net
 {
+    /// <summary>A free port below the ephemeral range, so no socket bound to port 0 takes it meanwhile.</summary>
     public static int FreeTcpPort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, Random.Shared.Next(20000, 32000));
+            try { listener.Start(); return ((IPEndPoint)listener.LocalEndpoint).Port; }
+            catch (SocketException) { }
+            finally { listener.Stop(); }
+        }
     }
 
     public static int FreeUdpPort()

@@ -220,6 +220,7 @@ public class TunnelJobsTests
         await a.PublishAsync("raw", echoPort, "Tcp");
         await TestAgent.PairAsync(a, b, AllServices);
         await LocalPortAsync(b, "raw");
+        await Task.Delay(1000); // the catalogs sent around pairing re-register the listener
 
         foreach (var bad in new[] { 1023, 65536 })
             Assert.Equal(HttpStatusCode.BadRequest, (await b.SendAsync(HttpMethod.Put, $"/api/v1/admin/remote-services/{a.Id}/raw/port", new { localPort = bad })).StatusCode);
