@@ -15,7 +15,7 @@ namespace WebRtcStack;
 
 public enum RtcConnectionState { New, Connecting, Connected, Failed, Closed }
 
-public sealed class RtcPeerConnection : IDisposable
+public sealed class RtcPeerConnection
 {
     internal const byte FrameOpen = 1, FrameBinary = 2, FrameText = 3, FrameClose = 4;
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
@@ -49,7 +49,7 @@ public sealed class RtcPeerConnection : IDisposable
 
     /// <summary>"sha-256 AB:CD:..." over the connection key.</summary>
     public string LocalFingerprint { get; }
-    public RtcConnectionState ConnectionState { get; private set; } = RtcConnectionState.New;
+    private RtcConnectionState ConnectionState { get; set; } = RtcConnectionState.New;
     public IPEndPoint? RemoteEndPoint { get; private set; }
     public event Action<RtcConnectionState>? OnConnectionStateChange;
     /// <summary>Awaited by the receive loop before the channel's first message is handled.</summary>
@@ -115,8 +115,6 @@ public sealed class RtcPeerConnection : IDisposable
         ConnectionState = RtcConnectionState.Closed;
         Shutdown();
     }
-
-    public void Dispose() => Close();
 
     internal void Enqueue(RtcDataChannel? channel, byte kind, uint id, byte[] payload) =>
         _outgoing.Writer.TryWrite((channel, kind, id, payload));
