@@ -7,8 +7,6 @@ namespace DorroMex.Tests;
 /// <summary>The agent's jobs through its local API, against the signaling stand-in.</summary>
 public class AgentJobsTests
 {
-    private static readonly object AllServices = new { allSharedServices = true, allowedServiceSlugs = Array.Empty<string>() };
-
     [Fact]
     public async Task Start_Status_AndAuthRules()
     {
@@ -91,7 +89,7 @@ public class AgentJobsTests
         Assert.Equal("web", (await b.PeerAsync(a.Id))!.Value.GetProperty("remoteServices")[0].GetProperty("slug").GetString());
 
         // Own code, an unknown code and a used code are refused with the server's message.
-        var own = (await a.SendOkAsync(HttpMethod.Post, "/api/v1/admin/pair/create", AllServices)).GetProperty("pairingCode").GetString();
+        var own = (await a.SendOkAsync(HttpMethod.Post, "/api/v1/admin/pair/create", TestAgent.AllServices)).GetProperty("pairingCode").GetString();
         foreach (var code in new[] { own, "IXSATRO-ZZZZ-ZZZZ" })
         {
             var refused = await a.SendAsync(HttpMethod.Post, "/api/v1/admin/pair/accept", new { pairingCode = code });
@@ -114,7 +112,7 @@ public class AgentJobsTests
         await using var b = await TestAgent.StartAsync("pc-b", server);
         await a.PublishAsync("web", Net.FreeTcpPort());
         await a.PublishAsync("nas", Net.FreeTcpPort());
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
         await Net.WaitUntilAsync(async () => (await b.RemoteServicesAsync()).Count == 2);
 
         await a.SendOkAsync(HttpMethod.Put, $"/api/v1/admin/peers/{b.Id}/acl", new { allSharedServices = false, allowedServiceSlugs = new[] { "nas" }, keepAlive = false });
@@ -134,7 +132,7 @@ public class AgentJobsTests
         await using var server = await StandIn.StartAsync();
         await using var a = await TestAgent.StartAsync("pc-a", server);
         await using var b = await TestAgent.StartAsync("pc-b", server);
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
 
         await a.SendOkAsync(HttpMethod.Delete, $"/api/v1/admin/peers/{b.Id}");
         Assert.Null(await a.PeerAsync(b.Id));
@@ -159,7 +157,7 @@ public class AgentJobsTests
         await using var server = await StandIn.StartAsync();
         await using var a = await TestAgent.StartAsync("pc-a", server);
         await using var b = await TestAgent.StartAsync("pc-b", server);
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
 
         var lan = await a.SendAsync(HttpMethod.Post, "/api/v1/admin/services", new { name = "Nas", slug = "nas", targetHost = "192.168.1.10", targetPort = 80 });
         Assert.Equal(HttpStatusCode.BadRequest, lan.StatusCode);
@@ -219,7 +217,7 @@ public class AgentJobsTests
         await using var b = await TestAgent.StartAsync("pc-b", server);
         await a.PublishAsync("web", 8080);
         await a.PublishAsync("ssh", 22, "Tcp");
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
         await Net.WaitUntilAsync(async () => (await b.RemoteServicesAsync()).Count == 2);
 
         var overview = await b.GetAsync("/api/v1/services");

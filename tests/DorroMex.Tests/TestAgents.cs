@@ -60,6 +60,8 @@ internal sealed class StandIn : IAsyncDisposable
 /// <summary>An agent in a temp dir on free ports, configured for the stand-in before it starts.</summary>
 internal sealed class TestAgent : IAsyncDisposable
 {
+    public static readonly object AllServices = new { allSharedServices = true, allowedServiceSlugs = Array.Empty<string>() };
+
     public AgentOrchestrator Orch { get; private init; } = null!;
     public string DataDir { get; private init; } = null!;
     public int ApiPort { get; private init; }

@@ -14,8 +14,6 @@ namespace DorroMex.Tests;
 /// <summary>Two agents paired through the stand-in; the provider publishes the test's own servers.</summary>
 public class TunnelJobsTests
 {
-    private static readonly object AllServices = new { allSharedServices = true, allowedServiceSlugs = Array.Empty<string>() };
-
     private static async Task<(WebApplication App, int Port)> StartWebAsync()
     {
         var port = Net.FreeTcpPort();
@@ -115,7 +113,7 @@ public class TunnelJobsTests
         await using var server = await StandIn.StartAsync();
         await using var a = await TestAgent.StartAsync("pc-a", server);
         await using var b = await TestAgent.StartAsync("pc-b", server);
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
 
         var connected = await b.App.PostAsync($"/api/v1/tunnels/{a.Id}/connect", null);
         Assert.Equal("LanDirect", (await connected.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("connectionKind").GetString());
@@ -141,7 +139,7 @@ public class TunnelJobsTests
         await using var b = await TestAgent.StartAsync("pc-b", server);
         await a.PublishAsync("web", webPort);
         await a.PublishAsync("ssh", Net.FreeTcpPort(), "Tcp");
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
         var sshPort = await LocalPortAsync(b, "ssh");
         await LocalPortAsync(b, "web");
 
@@ -178,7 +176,7 @@ public class TunnelJobsTests
         // The same slug from a second peer: the bare name is ambiguous, the peer-qualified one is not.
         await using var c = await TestAgent.StartAsync("pc-c", server);
         await c.PublishAsync("web", Net.FreeTcpPort());
-        await TestAgent.PairAsync(c, b, AllServices);
+        await TestAgent.PairAsync(c, b, TestAgent.AllServices);
         await Net.WaitUntilAsync(async () => (await b.RemoteServicesAsync()).Count(s => s.GetProperty("slug").GetString() == "web") == 2);
         var conflict = await ViaRouterAsync(b, "web.localhost", "/hello");
         Assert.Equal(HttpStatusCode.Conflict, conflict.StatusCode);
@@ -197,7 +195,7 @@ public class TunnelJobsTests
         await using var a = await TestAgent.StartAsync("pc-a", server);
         await using var b = await TestAgent.StartAsync("pc-b", server);
         await a.PublishAsync("raw", echoPort, "Tcp");
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
 
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, await LocalPortAsync(b, "raw"));
@@ -218,7 +216,7 @@ public class TunnelJobsTests
         await using var a = await TestAgent.StartAsync("pc-a", server);
         await using var b = await TestAgent.StartAsync("pc-b", server);
         await a.PublishAsync("raw", echoPort, "Tcp");
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
         await LocalPortAsync(b, "raw");
         await Task.Delay(1000); // the catalogs sent around pairing re-register the listener
 
@@ -244,7 +242,7 @@ public class TunnelJobsTests
         foreach (var slug in new[] { "keep", "acl", "off", "gone" })
             ids[slug] = (await a.PublishAsync(slug, echoPort, "Tcp")).GetProperty("id").GetString()!;
         (await a.App.PostAsJsonAsync("/api/v1/services", new { name = "eph", slug = "eph", targetHost = "127.0.0.1", targetPort = echoPort, protocol = "Tcp" })).EnsureSuccessStatusCode();
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
 
         var streams = new Dictionary<string, TcpClient>();
         foreach (var slug in new[] { "keep", "acl", "off", "gone", "eph" })
@@ -278,7 +276,7 @@ public class TunnelJobsTests
         await using var a = await TestAgent.StartAsync("pc-a", server);
         await using var b = await TestAgent.StartAsync("pc-b", server);
         await a.PublishAsync("web", webPort);
-        await TestAgent.PairAsync(a, b, AllServices);
+        await TestAgent.PairAsync(a, b, TestAgent.AllServices);
         await LocalPortAsync(b, "web");
         Assert.Equal(HttpStatusCode.Created, (await ViaRouterAsync(b, "web.localhost", "/hello")).StatusCode);
 
