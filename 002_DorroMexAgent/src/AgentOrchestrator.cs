@@ -690,6 +690,10 @@ public sealed class AgentOrchestrator : IAsyncDisposable
         {
             var local = Store.GetPeerTrust(p.PeerDeviceId);
             var acl = p.GrantedOutboundAcl ?? new PeerAclScope(false, [], null);
+            // Only membership grants (ValidUntilUtc set) follow the server; a known peer's other
+            // ACL is this device's to edit and is kept.
+            if (local != null && local.OutboundAcl.ValidUntilUtc is null && acl.ValidUntilUtc is null)
+                acl = local.OutboundAcl;
             
             // A grant that has already expired is not written; any stored record for that peer is
             // left as it is.

@@ -121,6 +121,16 @@ public class AgentJobsTests
         Assert.False(acl.GetProperty("keepAlive").GetBoolean());
         await Net.WaitUntilAsync(async () => (await b.RemoteServicesAsync()).Select(s => s.GetProperty("slug").GetString()).SequenceEqual(["nas"]));
 
+        // Both devices' own edits outlive a refresh (a new sign-in) on both sides.
+        await b.PublishAsync("files", Net.FreeTcpPort());
+        await b.SendOkAsync(HttpMethod.Put, $"/api/v1/admin/peers/{a.Id}/acl", new { allSharedServices = false, allowedServiceSlugs = new[] { "files" } });
+        await Net.WaitUntilAsync(async () => (await a.RemoteServicesAsync()).Count == 1);
+        foreach (var agent in new[] { a, b }) await agent.SendOkAsync(HttpMethod.Post, "/api/v1/admin/refresh");
+        foreach (var agent in new[] { a, b }) await Net.WaitUntilAsync(async () => (await agent.GetAsync("/api/v1/status")).GetProperty("serverConnected").GetBoolean());
+        await Task.Delay(1000);
+        Assert.Equal(["nas"], (await b.RemoteServicesAsync()).Select(s => s.GetProperty("slug").GetString()));
+        Assert.Equal(["files"], (await a.RemoteServicesAsync()).Select(s => s.GetProperty("slug").GetString()));
+
         await TestAgent.PairAsync(a, b, new { allSharedServices = true, allowedServiceSlugs = Array.Empty<string>(), validUntilUtc = DateTimeOffset.UtcNow.AddHours(1) });
         var refused = await a.SendAsync(HttpMethod.Put, $"/api/v1/admin/peers/{b.Id}/acl", new { allSharedServices = false, allowedServiceSlugs = Array.Empty<string>() });
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
