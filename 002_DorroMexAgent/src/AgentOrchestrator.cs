@@ -719,6 +719,7 @@ public sealed class AgentOrchestrator : IAsyncDisposable
             // the previous online state.
             changed |= local is null ||
                        local.OutboundAcl.AllSharedServices != acl.AllSharedServices ||
+                       !local.OutboundAcl.AllowedServiceSlugs.SequenceEqual(acl.AllowedServiceSlugs) ||
                        _peerOnlineOnServer.GetValueOrDefault(p.PeerDeviceId) != p.IsOnline;
             // KeepAlive and PairedAtUtc are kept from the stored record; a new peer gets KeepAlive
             // true and the current time.
@@ -886,7 +887,12 @@ public sealed class AgentOrchestrator : IAsyncDisposable
             {
                 break;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                AppendLog($"Bakım döngüsü yeniden deneyecek: {ex.Message}");
+                try { await Task.Delay(TimeSpan.FromSeconds(5), ct); }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+            }
         }
     }
 

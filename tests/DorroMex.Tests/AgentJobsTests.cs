@@ -15,6 +15,8 @@ public class AgentJobsTests
         foreach (var file in new[] { "identity.json", "tokens.json", "app-token.txt", "ixsatro-agent.db" })
             Assert.True(File.Exists(Path.Combine(a.DataDir, file)), file);
         Assert.Equal(a.Orch.Tokens.AppToken, File.ReadAllText(Path.Combine(a.DataDir, "app-token.txt")));
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(a.DataDir, "tokens.json")));
 
         var status = await a.App.GetFromJsonAsync<JsonElement>("/api/v1/status");
         Assert.Equal(a.Id, status.GetProperty("deviceId").GetString());
@@ -194,15 +196,16 @@ public class AgentJobsTests
         await using var server = await StandIn.StartAsync();
         await using var a = await TestAgent.StartAsync("pc-a", server);
 
-        async Task<JsonElement> Register(string slug, int ttl)
+        async Task<JsonElement> Register(string slug, int ttl, string targetHost = "127.0.0.1")
         {
-            var response = await a.App.PostAsJsonAsync("/api/v1/services", new { name = slug, slug, targetHost = "127.0.0.1", targetPort = 9000, ttlSeconds = ttl, appName = "test-app" });
+            var response = await a.App.PostAsJsonAsync("/api/v1/services", new { name = slug, slug, targetHost, targetPort = 9000, ttlSeconds = ttl, appName = "test-app" });
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadFromJsonAsync<JsonElement>();
         }
 
-        var clamped = await Register("long", 5000);
+        var clamped = await Register("long", 5000, "192.168.1.20");
         Assert.Equal("eph_long", clamped.GetProperty("id").GetString());
+        Assert.Equal("192.168.1.20", clamped.GetProperty("targetHost").GetString());
         Assert.True(clamped.GetProperty("isEphemeral").GetBoolean());
         Assert.InRange(clamped.GetProperty("expiresAtUtc").GetDateTimeOffset() - DateTimeOffset.UtcNow, TimeSpan.FromSeconds(3590), TimeSpan.FromSeconds(3600));
         var defaulted = await Register("default", 0);

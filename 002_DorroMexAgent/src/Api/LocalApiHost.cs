@@ -67,7 +67,7 @@ public sealed class LocalApiHost : IAsyncDisposable
                 id,
                 string.IsNullOrWhiteSpace(req.Name) ? slug : req.Name.Trim(),
                 slug,
-                "127.0.0.1",
+                req.TargetHost.Trim(),
                 req.TargetPort,
                 req.Protocol,
                 true,
@@ -270,9 +270,9 @@ public sealed class LocalApiHost : IAsyncDisposable
             return Results.Ok(new { localPort = port });
         });
 
-        // _app is set only after a successful start, so DisposeAsync leaves a host that never
-        // started alone.
-        await app.StartAsync(ct);
+        // _app is set only after a successful start; a host that fails to start is disposed here.
+        try { await app.StartAsync(ct); }
+        catch { await app.DisposeAsync(); throw; }
         _app = app;
         _logger.LogInformation("DorroMex Yerel API 127.0.0.1:{Port} üzerinde dinliyor.", port);
     }

@@ -88,9 +88,11 @@ public static class TokenStore
 
     internal static void ApplyRestrictiveOwnerAcl(string filePath)
     {
-        // On other platforms the file keeps its default permissions.
+        // On other platforms only the owner may read and write the file.
         if (!OperatingSystem.IsWindows())
         {
+            try { File.SetUnixFileMode(filePath, UnixFileMode.UserRead | UnixFileMode.UserWrite); }
+            catch { /* best-effort */ }
             return;
         }
 
