@@ -160,6 +160,8 @@ public partial class MainWindow : Window
         var input = Microsoft.VisualBasic.Interaction.InputBox($"'{peer.PeerDeviceName}' cihazının erişebileceği servis kısa adlarını virgülle yazın (* = tüm paylaşılan servisler, boş = yetki yok):", "Servis Erişim Yetkisi (ACL)", current);
         if (input is null) return;
         var trimmed = input.Trim();
+        // InputBox also gives empty text on Cancel, so an empty list is saved only once confirmed.
+        if (trimmed.Length == 0 && MessageBox.Show($"'{peer.PeerDeviceName}' cihazının tüm servis erişimi kaldırılsın mı?", "Servis Erişim Yetkisi (ACL)", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         // Only a lone "*" grants everything. Other text is split on commas and blanks are dropped,
         // so " web, rdp ,," gives ["web","rdp"]. Empty text gives an empty list, which means no
         // access.
@@ -360,7 +362,7 @@ public partial class MainWindow : Window
 
             // An empty hint is stored as null, not as an empty string.
             var pubIpHint = string.IsNullOrWhiteSpace(TxtCfgPublicIpHint.Text) ? null : TxtCfgPublicIpHint.Text.Trim();
-            if (pubIpHint is not null && !IPAddress.TryParse(pubIpHint, out _))
+            if (pubIpHint is not null && !(IPAddress.TryParse(pubIpHint, out var hintIp) && hintIp.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && hintIp.ToString() == pubIpHint))
             {
                 MessageBox.Show("Statik Dış IP İpucu geçerli bir IPv4 adresi olmalıdır (örn. 203.0.113.119) veya boş bırakın.", "Geçersiz IP Adresi", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
