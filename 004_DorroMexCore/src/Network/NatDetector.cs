@@ -216,6 +216,10 @@ public sealed class NatDetector
 
             return null;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch
         {
             return null;

@@ -503,9 +503,10 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
             return (PeerConnectionKind.Offline, null, 0, 0, null);
 
         var now = DateTimeOffset.UtcNow;
-        // On the first call the sample time is now, so dt is 0 and zero rates are returned.
+        // On the first call the sample time is now and the baseline the current counters, so dt
+        // is 0 and zero rates are returned.
         var lastSample = _lastSampleAt.GetOrAdd(peerDeviceId, now);
-        var prev = _throughputStats.GetOrAdd(peerDeviceId, (0L, 0L, 0.0, 0.0));
+        var prev = _throughputStats.GetOrAdd(peerDeviceId, (session.BytesReceived, session.BytesSent, 0.0, 0.0));
 
         var dt = (now - lastSample).TotalSeconds;
         var currentIn = session.BytesReceived;
