@@ -982,9 +982,9 @@ public sealed class AgentOrchestrator : IAsyncDisposable
 
         if (cfg.EnableSecondaryStun || _primaryStunIsHairpin)
         {
-            var google = $"stun:{"stun.l.google.com"}:{19302}";
-            if (!urls.Contains(google, StringComparer.OrdinalIgnoreCase))
-                urls.Add(google);
+            var fallback = $"stun:{NatDetector.FallbackPublicStunHost}:{NatDetector.FallbackPublicStunPort}";
+            if (!urls.Contains(fallback, StringComparer.OrdinalIgnoreCase))
+                urls.Add(fallback);
         }
         Bridge.SetStunUrls(urls);
         Bridge.SetP2pNetworkOptions(cfg.P2pUdpPortMin, cfg.P2pUdpPortMax, cfg.PublicIpHint);

@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using DorroMex.Core.Storage;
+using DorroMex.Protocol;
 using DorroMex.Protocol.Models;
 
 namespace DorroMex.Desktop.Services;
@@ -19,11 +20,11 @@ public sealed class AgentApiClient : IDisposable
 
     public bool IsIsolated { get; }
 
-    public AgentApiClient(int apiPort = 19400, string? dataDir = null)
+    public AgentApiClient(int apiPort = ProtocolConstants.DefaultLocalApiPort, string? dataDir = null)
     {
         // Any port other than the default counts as isolated. The token file still comes from
         // dataDir or the shared default, whatever the port.
-        IsIsolated = apiPort != 19400;
+        IsIsolated = apiPort != ProtocolConstants.DefaultLocalApiPort;
         _dataDir = dataDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DorroMex", "agent");
         
         // Skipping the proxy keeps loopback calls off any system proxy.
@@ -74,7 +75,7 @@ public sealed class AgentApiClient : IDisposable
         // the header.
         if (string.IsNullOrWhiteSpace(_adminToken)) TryLoadAdminToken();
         var req = new HttpRequestMessage(method, path);
-        if (!string.IsNullOrWhiteSpace(_adminToken)) req.Headers.Add("X-Ixsatro-Admin-Token", _adminToken);
+        if (!string.IsNullOrWhiteSpace(_adminToken)) req.Headers.Add(ProtocolConstants.AdminTokenHeader, _adminToken);
         if (body != null) req.Content = JsonContent.Create(body, options: SignalingJson.Options);
         return req;
     }

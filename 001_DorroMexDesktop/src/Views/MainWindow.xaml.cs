@@ -343,7 +343,7 @@ public partial class MainWindow : Window
             // "stun.example" and port 3478. A missing or non-numeric port falls back to 3478.
             var stunParts = (TxtCfgPrimaryStun.Text ?? "stun.relay.example:3478").Split(':', StringSplitOptions.None);
             var primaryStunHost = stunParts[0].Trim();
-            var primaryPort = stunParts.Length > 1 && int.TryParse(stunParts[1], out var parsedPort) ? parsedPort : 3478;
+            var primaryPort = stunParts.Length > 1 && int.TryParse(stunParts[1], out var parsedPort) ? parsedPort : ProtocolConstants.DefaultStunPort;
 
             int min = 0, max = 0;
             var rangeText = (TxtCfgUdpPortRange.Text ?? string.Empty).Trim();
@@ -391,10 +391,10 @@ public partial class MainWindow : Window
                 primaryStunHost,
                 primaryPort,
                 ChkCfgSecondaryStun.IsChecked == true,
-                current?.SecondaryStunHost ?? "stun.cloudflare.com",
-                current?.SecondaryStunPort ?? 3478,
-                current?.HostRouterPrimaryPort ?? 80,
-                current?.HostRouterFallbackPort ?? 19480,
+                current?.SecondaryStunHost ?? ProtocolConstants.DefaultSecondaryStunHost,
+                current?.SecondaryStunPort ?? ProtocolConstants.DefaultSecondaryStunPort,
+                current?.HostRouterPrimaryPort ?? ProtocolConstants.DefaultHostRouterPrimaryPort,
+                current?.HostRouterFallbackPort ?? ProtocolConstants.DefaultHostRouterFallbackPort,
                 min,
                 max,
                 pubIpHint,

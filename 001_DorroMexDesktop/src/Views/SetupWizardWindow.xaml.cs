@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using DorroMex.Core.Storage;
 using DorroMex.Desktop.Services;
 using DorroMex.Desktop.ViewModels;
+using DorroMex.Protocol;
 
 namespace DorroMex.Desktop.Views;
 
@@ -77,12 +78,12 @@ public partial class SetupWizardWindow : Window
                 ServerUrl: string.IsNullOrWhiteSpace(TxtServerUrl.Text) ? "wss://p2p.relay.example/ws" : TxtServerUrl.Text.Trim(),
                 InviteToken: string.IsNullOrWhiteSpace(TxtInviteToken.Text) ? null : TxtInviteToken.Text.Trim(),
                 PrimaryStunHost: cfg?.PrimaryStunHost ?? "stun.relay.example",
-                PrimaryStunPort: cfg?.PrimaryStunPort ?? 3478,
+                PrimaryStunPort: cfg?.PrimaryStunPort ?? ProtocolConstants.DefaultStunPort,
                 EnableSecondaryStun: cfg?.EnableSecondaryStun ?? true,
-                SecondaryStunHost: cfg?.SecondaryStunHost ?? "stun.cloudflare.com",
-                SecondaryStunPort: cfg?.SecondaryStunPort ?? 3478,
-                HostRouterPrimaryPort: cfg?.HostRouterPrimaryPort ?? 80,
-                HostRouterFallbackPort: cfg?.HostRouterFallbackPort ?? 19480,
+                SecondaryStunHost: cfg?.SecondaryStunHost ?? ProtocolConstants.DefaultSecondaryStunHost,
+                SecondaryStunPort: cfg?.SecondaryStunPort ?? ProtocolConstants.DefaultSecondaryStunPort,
+                HostRouterPrimaryPort: cfg?.HostRouterPrimaryPort ?? ProtocolConstants.DefaultHostRouterPrimaryPort,
+                HostRouterFallbackPort: cfg?.HostRouterFallbackPort ?? ProtocolConstants.DefaultHostRouterFallbackPort,
                 P2pUdpPortMin: cfg?.P2pUdpPortMin ?? 0,
                 P2pUdpPortMax: cfg?.P2pUdpPortMax ?? 0,
                 PublicIpHint: cfg?.PublicIpHint,

@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Logging;
 using DorroMex.Core.Storage;
 using DorroMex.Core.Tunnel;
+using DorroMex.Protocol;
 using DorroMex.Protocol.Models;
 
 namespace DorroMex.Agent.Api;
@@ -62,7 +63,7 @@ public sealed class LocalApiHost : IAsyncDisposable
             var id = "eph_" + slug;
             // TtlSeconds of zero or below means the 120-second default, and the result is held to
             // 1..3600, so 0 gives 120 and 5000 gives 3600.
-            var ttl = Math.Clamp(req.TtlSeconds <= 0 ? 120 : req.TtlSeconds, 1, 3600);
+            var ttl = Math.Clamp(req.TtlSeconds <= 0 ? ProtocolConstants.DefaultEphemeralServiceTtlSeconds : req.TtlSeconds, 1, 3600);
             var rec = _orch.Store.RegisterEphemeralService(new LocalServiceRecord(
                 id,
                 string.IsNullOrWhiteSpace(req.Name) ? slug : req.Name.Trim(),
@@ -277,20 +278,20 @@ public sealed class LocalApiHost : IAsyncDisposable
         _logger.LogInformation("DorroMex Yerel API 127.0.0.1:{Port} üzerinde dinliyor.", port);
     }
 
-    public sealed record RegisterEphemeralServiceRequest(string Name, string Slug, string TargetHost, int TargetPort, ServiceProtocol Protocol = ServiceProtocol.Tcp, int TtlSeconds = 120, bool AcceptSelfSignedUpstreamTls = false, string? AppName = null);
+    public sealed record RegisterEphemeralServiceRequest(string Name, string Slug, string TargetHost, int TargetPort, ServiceProtocol Protocol = ServiceProtocol.Tcp, int TtlSeconds = ProtocolConstants.DefaultEphemeralServiceTtlSeconds, bool AcceptSelfSignedUpstreamTls = false, string? AppName = null);
     public sealed record UpsertPersistentServiceRequest(string? Id, string Name, string Slug, string TargetHost, int TargetPort, ServiceProtocol Protocol = ServiceProtocol.Tcp, bool Enabled = true, bool AcceptSelfSignedUpstreamTls = false);
     public sealed record UpdateAclRequest(bool AllSharedServices, List<string> AllowedServiceSlugs, bool? KeepAlive = null);
     public sealed record SetRemotePortRequest(int LocalPort);
 
     private bool HasValidAdminToken(HttpContext ctx)
     {
-        if (!ctx.Request.Headers.TryGetValue("X-Ixsatro-Admin-Token", out var h)) return false;
+        if (!ctx.Request.Headers.TryGetValue(ProtocolConstants.AdminTokenHeader, out var h)) return false;
         return FixedEquals(h.ToString(), _orch.Tokens.AdminToken);
     }
 
     private bool HasValidAppTokenOnly(HttpContext ctx)
     {
-        if (!ctx.Request.Headers.TryGetValue("X-Ixsatro-Token", out var h)) return false;
+        if (!ctx.Request.Headers.TryGetValue(ProtocolConstants.AppTokenHeader, out var h)) return false;
         return FixedEquals(h.ToString(), _orch.Tokens.AppToken);
     }
 

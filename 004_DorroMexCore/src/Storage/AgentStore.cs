@@ -354,7 +354,7 @@ public sealed class AgentStore
         {
             Slug = NormalizeSlug(service.Slug),
             IsEphemeral = true,
-            ExpiresAtUtc = service.ExpiresAtUtc ?? DateTimeOffset.UtcNow.AddSeconds(120),
+            ExpiresAtUtc = service.ExpiresAtUtc ?? DateTimeOffset.UtcNow.AddSeconds(ProtocolConstants.DefaultEphemeralServiceTtlSeconds),
         };
 
         _ephemeralServices[eph.Id] = eph;

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using DorroMex.Core.Storage;
 using DorroMex.Core.Transport;
+using DorroMex.Protocol;
 using DorroMex.Protocol.Crypto;
 using DorroMex.Protocol.Models;
 
@@ -277,8 +278,8 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
 
             var options = new PeerTransportOptions(
                 stunUrlsOverride ?? _stunUrls,
-                HighWaterMarkBytes: 524288,
-                LowWaterMarkBytes: 131072,
+                HighWaterMarkBytes: ProtocolConstants.HighWaterMarkBytes,
+                LowWaterMarkBytes: ProtocolConstants.LowWaterMarkBytes,
                 P2pUdpPortMin: _p2pUdpPortMin,
                 P2pUdpPortMax: _p2pUdpPortMax,
                 PublicIpHint: _publicIpHint);
@@ -348,8 +349,8 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
 
             var options = new PeerTransportOptions(
                 _stunUrls,
-                HighWaterMarkBytes: 524288,
-                LowWaterMarkBytes: 131072,
+                HighWaterMarkBytes: ProtocolConstants.HighWaterMarkBytes,
+                LowWaterMarkBytes: ProtocolConstants.LowWaterMarkBytes,
                 P2pUdpPortMin: _p2pUdpPortMin,
                 P2pUdpPortMax: _p2pUdpPortMax,
                 PublicIpHint: _publicIpHint);
@@ -552,7 +553,7 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
 
     private Task HandleIncomingProviderStreamAsync(string peerDeviceId, IP2PStreamChannel channel)
     {
-        if (!channel.Label.StartsWith("stream:", StringComparison.Ordinal))
+        if (!channel.Label.StartsWith(ProtocolConstants.StreamChannelPrefix, StringComparison.Ordinal))
         {
             channel.Abort();
             return Task.CompletedTask;
@@ -700,8 +701,8 @@ public sealed class TunnelBridgeManager : IAsyncDisposable
         {
             var localPump = Task.Run(async () =>
             {
-                // 24,576-byte (24 KiB) read buffer per direction per stream.
-                var buf = new byte[24576];
+                // One stream chunk of read buffer per direction per stream.
+                var buf = new byte[ProtocolConstants.StreamChunkBytes];
                 try
                 {
                     while (!linked.Token.IsCancellationRequested)
