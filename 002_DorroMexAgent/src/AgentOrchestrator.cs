@@ -90,12 +90,12 @@ public sealed class AgentOrchestrator : IAsyncDisposable
     {
         var agent = new AgentOrchestrator(dataDir, apiPort, Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
         // Ports are saved before StartLocalOnlyAsync reads them from config.
-        var cfg0 = agent.Store.GetConfig() with
+        var cfg = agent.Store.GetConfig() with
         {
             HostRouterPrimaryPort = hostPrimaryPort,
             HostRouterFallbackPort = hostFallbackPort
         };
-        agent.Store.SaveConfig(cfg0);
+        agent.Store.SaveConfig(cfg);
         return agent;
     }
 
@@ -105,8 +105,8 @@ public sealed class AgentOrchestrator : IAsyncDisposable
     /// </summary>
     public async Task StartLocalOnlyAsync(CancellationToken ct)
     {
-        var cfg0 = Store.GetConfig();
-        await HostRouter.StartAsync(cfg0.HostRouterPrimaryPort, cfg0.HostRouterFallbackPort, ct);
+        var cfg = Store.GetConfig();
+        await HostRouter.StartAsync(cfg.HostRouterPrimaryPort, cfg.HostRouterFallbackPort, ct);
         await _localApi.StartAsync(_apiPort, ct);
         AppendLog($"Yerel API http://127.0.0.1:{_apiPort} ve Host Router :{HostRouter.ActivePort} başlatıldı.");
     }

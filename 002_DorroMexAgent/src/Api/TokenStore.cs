@@ -60,13 +60,13 @@ public static class TokenStore
 
         // Persist both tokens encrypted (host-bound); the app token is also written in clear
         // to app-token.txt so native clients can read it without DPAPI.
-        var newAdmin = new AgentTokens(
+        var newTokens = new AgentTokens(
             "odx_adm_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24)),
             "odx_app_" + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24)));
 
         // Each token is an 8-character prefix plus 24 random bytes as lowercase hex, so 8 + 48 =
         // 56 characters.
-        var clearBytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(newAdmin));
+        var clearBytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(newTokens));
         var isProtected = false;
         var payload = clearBytes;
         if (protectWithDpapi && OperatingSystem.IsWindows())
@@ -76,14 +76,14 @@ public static class TokenStore
         }
 
         // Version is written as 1, but loading never checks it.
-        var stored2 = new StoredTokens(1, isProtected, Convert.ToBase64String(payload));
-        File.WriteAllText(path, JsonSerializer.Serialize(stored2, new JsonSerializerOptions { WriteIndented = true }));
+        var storedTokens = new StoredTokens(1, isProtected, Convert.ToBase64String(payload));
+        File.WriteAllText(path, JsonSerializer.Serialize(storedTokens, new JsonSerializerOptions { WriteIndented = true }));
         // Permissions are applied after the write, so until then the file has its inherited
         // access.
         ApplyRestrictiveOwnerAcl(path);
 
-        File.WriteAllText(appTokenPath, newAdmin.AppToken);
-        return newAdmin;
+        File.WriteAllText(appTokenPath, newTokens.AppToken);
+        return newTokens;
     }
 
     internal static void ApplyRestrictiveOwnerAcl(string filePath)

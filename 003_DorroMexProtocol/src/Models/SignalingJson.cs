@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace DorroMex.Protocol.Models;
 
-/// <summary>Sinyalleme zarfı — WebSocket üzerinden kalan mesajlar (Faz 4+).</summary>
+/// <summary>Sinyalleme zarfı — WebSocket üzerinden taşınan mesajlar.</summary>
 public sealed record SignalingEnvelope(string Type, string? RequestId, JsonElement Payload)
 {
     public static SignalingEnvelope Create<T>(string type, T payload, string? requestId = null)
